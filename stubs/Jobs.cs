@@ -216,8 +216,7 @@ namespace Verse.AI
         {
             destination = dest;
             peMode = mode;
-            path = Reachability.CanReach(pawn.Map, pawn.Position, dest, mode)
-                ? Reachability.FindPath(pawn.Map, pawn.Position, dest, mode) : null;
+            path = dest.IsValid ? Reachability.FindPath(pawn.Map, pawn.Position, dest, mode) : null;
         }
 
         public void StopDead() => path = null;
