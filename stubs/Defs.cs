@@ -141,8 +141,8 @@ namespace Verse
         }
 
         private static T Nearest<T>(Pawn roper, Pawn animal, IEnumerable<T> candidates, Func<T, Thing> thing)
-            => candidates.Where(c => roper.CanReach(thing(c), Verse.AI.PathEndMode.Touch, Danger.Deadly))
-                         .OrderBy(c => thing(c).Position.DistanceToSquared(animal.Position)).FirstOrDefault();
+            => candidates.OrderBy(c => thing(c).Position.DistanceToSquared(animal.Position))
+                         .FirstOrDefault(c => roper.CanReach(thing(c), Verse.AI.PathEndMode.Touch, Danger.Deadly));
     }
 }
 

@@ -171,9 +171,9 @@ namespace Verse
     public static class GenClosest
     {
         public static Thing ClosestThing_Global_Reachable(IntVec3 center, Map map, IEnumerable<Thing> searchSet, PathEndMode peMode, TraverseParms traverseParams, float maxDistance)
-            => searchSet.Where(t => t.Spawned && t.Map == map && t.Position.InHorDistOf(center, maxDistance)
-                                    && Reachability.CanReach(map, center, t, peMode))
-                        .OrderBy(t => t.Position.DistanceToSquared(center)).FirstOrDefault();
+            => searchSet.Where(t => t.Spawned && t.Map == map && t.Position.InHorDistOf(center, maxDistance))
+                        .OrderBy(t => t.Position.DistanceToSquared(center))
+                        .FirstOrDefault(t => Reachability.CanReach(map, center, t, peMode));
     }
 
     public struct LocalTargetInfo
