@@ -39,6 +39,7 @@ namespace Verse
     public class JobDef : Def
     {
         public Type driverClass;
+        public string reportString;
     }
 
     public class MentalStateDef : Def { }
