@@ -19,16 +19,20 @@ namespace Verse
         /// <summary>The stand-in's own assembly and every mod assembly loaded so far.</summary>
         public static List<Assembly> assemblies = new List<Assembly> { typeof(ModLoader).Assembly };
 
+        /// <summary>The game's own keyed strings, loaded once before any mod's.</summary>
+        static ModLoader()
+        {
+            foreach (string name in typeof(ModLoader).Assembly.GetManifestResourceNames().Where(n => n.StartsWith("Keyed/")))
+                using (Stream s = typeof(ModLoader).Assembly.GetManifestResourceStream(name))
+                    LoadKeyed(XDocument.Load(s));
+        }
+
         /// <summary>
         /// Loads a mod the way the game does: its assembly, its Defs, the DefOf classes, its keyed
         /// strings, its Textures folder, its map components, then its startup constructors.
         /// </summary>
         public static void LoadMod(string modFolder, Assembly modAssembly)
         {
-            if (LanguageDatabase.keyed.Count == 0)
-                foreach (string name in typeof(ModLoader).Assembly.GetManifestResourceNames().Where(n => n.StartsWith("Keyed/")))
-                    using (Stream s = typeof(ModLoader).Assembly.GetManifestResourceStream(name))
-                        LoadKeyed(XDocument.Load(s));
             if (!assemblies.Contains(modAssembly)) assemblies.Add(modAssembly);
             ContentFinder<Texture2D>.roots.Add(modFolder);
             foreach (string file in XmlFiles(Path.Combine(modFolder, "Languages", "English", "Keyed")))

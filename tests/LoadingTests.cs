@@ -33,6 +33,7 @@ namespace QuariRo.Tests
 
             Assert.NotNull(new Map(5, 5).GetComponent<UnloadingMapComponent>());
             Assert.Equal("Unload self", "EvsaLin_UH.UnloadSelf".Translate());
+            Assert.Equal("no path", "NoPath".Translate());
             Assert.NotNull(ContentFinder<UnityEngine.Texture2D>.Get("EvsaLin.UnloadHere/UnloadGizmo"));
         }
     }
