@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using QuariRo;
+using RimWorld;
 using RimWorld.Planet;
 using Verse;
 
@@ -14,7 +15,7 @@ while (!File.Exists(Path.Combine(modFolder, "QuariRo.sln"))) modFolder = Path.Ge
 ModLoader.LoadMod(modFolder, typeof(HarmonyPatches).Assembly);
 
 Console.WriteLine("Defs:");
-foreach (ThingDef d in DefDatabase<ThingDef>.AllDefsListForReading)
+foreach (ThingDef d in DefDatabase<ThingDef>.AllDefsListForReading.Where(d => d.thingClass.Assembly == typeof(HarmonyPatches).Assembly))
     Console.WriteLine($"  ThingDef {d.defName} -> {d.thingClass.FullName}");
 foreach (JobDef d in DefDatabase<JobDef>.AllDefsListForReading)
     Console.WriteLine($"  JobDef {d.defName} -> {d.driverClass.FullName}");
@@ -37,3 +38,119 @@ foreach (MethodBase m in targets)
         .Concat(info.Postfixes.Select(p => "postfix " + p.PatchMethod.DeclaringType.Name + " (" + p.owner + ")"));
     Console.WriteLine($"  {m.DeclaringType.Name}.{m.Name}: {string.Join(", ", patches)}");
 }
+
+// The spot and "Unload self": a colonist with meals, steel and medicine; a Critical spot that takes
+// only meals, a Normal spot that takes everything, and a spot walled off in a corner.
+Console.WriteLine();
+Console.WriteLine("Unloading spots and \"Unload self\":");
+ThingDef Def(string name) => DefDatabase<ThingDef>.GetNamed(name);
+Thing Goods(string def, int count)
+{
+    Thing t = ThingMaker.MakeThing(Def(def));
+    t.stackCount = count;
+    return t;
+}
+Pawn MakePawn(string def, string name, IntVec3 at, params Thing[] carried)
+{
+    Pawn p = (Pawn)ThingMaker.MakeThing(Def(def));
+    p.Name = name;
+    p.SetFaction(Faction.OfPlayer);
+    foreach (Thing t in carried) p.inventory.innerContainer.TryAdd(t);
+    return (Pawn)GenSpawn.Spawn(p, at, map, default);
+}
+Building_CaravanUnloadingSpot MakeSpot(IntVec3 at) => (Building_CaravanUnloadingSpot)GenSpawn.Spawn(DefsOf.CaravanUnloadingSpot, at, map);
+string Carries(Pawn p) => string.Join(", ", p.inventory.innerContainer.Select(t => t.Label).DefaultIfEmpty("nothing"));
+void TickUntilIdle(params Pawn[] pawns)
+{
+    int ticks = 0;
+    while (ticks < 1000 && pawns.Any(p => p.jobs.curJob != null || p.jobs.jobQueue.Count > 0)) { Find.DoSingleTick(); ticks++; }
+    Console.WriteLine($"  ... {ticks} ticks later");
+}
+void PrintGoods()
+{
+    foreach (Thing t in map.things.Where(t => !(t is Pawn) && !(t is Building)))
+        Console.WriteLine($"  {t.Label} lies at {t.Position}");
+}
+void PrintGizmo(Pawn p)
+{
+    Command gizmo = p.GetGizmos().OfType<Command>().FirstOrDefault();
+    Console.WriteLine(gizmo == null ? $"  {p.Label}: no gizmo"
+        : $"  {p.Label}: gizmo \"{gizmo.defaultLabel}\" {(gizmo.disabled ? "disabled: " + gizmo.disabledReason : "enabled")}, icon {gizmo.icon?.path}");
+}
+void PrintMenu(Building_CaravanUnloadingSpot spot, Pawn p)
+{
+    foreach (FloatMenuOption o in spot.GetFloatMenuOptions(p))
+        Console.WriteLine($"  right-click {spot.settings.Priority} spot at {spot.Position}: \"{o.Label}\"{(o.Disabled ? " (disabled)" : "")}");
+}
+UnloadingMapComponent unloading = map.GetComponent<UnloadingMapComponent>();
+Building_CaravanUnloadingSpot critical = MakeSpot(new IntVec3(8, 1));
+critical.settings.Priority = StoragePriority.Critical;
+critical.settings.allowAll = false;
+critical.settings.allowed.Add(Def("Meal"));
+Building_CaravanUnloadingSpot normal = MakeSpot(new IntVec3(2, 7));
+Building_CaravanUnloadingSpot walledOff = MakeSpot(new IntVec3(9, 9));
+foreach (IntVec3 c in new[] { new IntVec3(8, 9), new IntVec3(8, 8), new IntVec3(9, 8) }) map.SetWall(c);
+Console.WriteLine($"  spots registered on the map: {unloading.spots.Count}");
+Pawn ann = MakePawn("Human", "Ann", new IntVec3(1, 1), Goods("Meal", 10), Goods("Steel", 50), Goods("Medicine", 5));
+Console.WriteLine($"  Ann at {ann.Position} carries {Carries(ann)}");
+PrintMenu(critical, ann);
+PrintMenu(walledOff, ann);
+Console.WriteLine("  Ann picks \"Unload self\" at the Critical spot:");
+critical.GetFloatMenuOptions(ann).First().Chosen();
+Console.WriteLine($"  Ann's job: {ann.jobs.curJob}");
+TickUntilIdle(ann);
+PrintGoods();
+Console.WriteLine($"  Ann stands at {ann.Position} and still carries {Carries(ann)}");
+PrintMenu(critical, ann);
+Console.WriteLine("  Ann holds the queue key and picks \"Unload self\" at the Normal spot:");
+KeyBindingDefOf.QueueOrder.IsDown = true;
+normal.GetFloatMenuOptions(ann).First().Chosen();
+KeyBindingDefOf.QueueOrder.IsDown = false;
+Console.WriteLine($"  Ann's job: {ann.jobs.curJob?.ToString() ?? "none"}, queued: {string.Join(", ", ann.jobs.jobQueue.Select(q => q.job))}");
+TickUntilIdle(ann);
+PrintGoods();
+Console.WriteLine($"  Ann stands at {ann.Position} and still carries {Carries(ann)}");
+
+// The pawn gizmo: Bob's goods go to spots by priority (Critical first, then the nearest reachable
+// spot of the next priority); the trip then visits them nearest first.
+Console.WriteLine();
+Console.WriteLine("The pawn gizmo \"Unload self\":");
+Pawn bob = MakePawn("Human", "Bob", new IntVec3(1, 4), Goods("Steel", 20), Goods("Meal", 4));
+Console.WriteLine($"  Bob at {bob.Position} carries {Carries(bob)}");
+PrintGizmo(bob);
+bob.GetGizmos().OfType<Command>().First().ProcessInput();
+Console.Write("  Bob's task list:\n    " + unloading.taskLists[bob].ToString().TrimEnd().Replace("\n", "\n    ") + "\n");
+TickUntilIdle(bob);
+PrintGoods();
+Console.WriteLine($"  Bob stands at {bob.Position} and still carries {Carries(bob)}");
+PrintGizmo(bob);
+Pawn cid = MakePawn("Human", "Cid", new IntVec3(4, 4), Goods("Steel", 1));
+cid.Downed = true;
+PrintGizmo(cid);
+Pawn mule = MakePawn("Mule", "Mule", new IntVec3(5, 4), Goods("Steel", 1));
+mule.MentalState = new Verse.AI.MentalState { def = DefDatabase<MentalStateDef>.GetNamed("Berserk") };
+PrintGizmo(mule);
+foreach (IntVec3 c in new[] { new IntVec3(0, 8), new IntVec3(1, 8), new IntVec3(1, 9) }) map.SetWall(c);
+Pawn mech = MakePawn("Hauler", "Hauler", new IntVec3(0, 9), Goods("Steel", 1));
+PrintGizmo(mech);
+PrintGizmo(MakePawn("Yak", "Yak (rope-managed)", new IntVec3(6, 4), Goods("Steel", 1)));
+
+// The spot's own gizmos: copy and paste settings, link spots into a storage group, unlink.
+Console.WriteLine();
+Console.WriteLine("The spot's gizmos:");
+string Accepted(Building_CaravanUnloadingSpot spot) => string.Join(", ", new[] { "Meal", "Steel", "Medicine" }.Where(d => spot.Accepts(Goods(d, 1))));
+Command SpotGizmo(Building_CaravanUnloadingSpot spot, string label) => spot.GetGizmos().OfType<Command>().First(g => g.defaultLabel == label);
+Building_CaravanUnloadingSpot extra = MakeSpot(new IntVec3(5, 7));
+Console.WriteLine($"  a new spot at {extra.Position}: {extra.settings.Priority}, accepts {Accepted(extra)}; spots on the map: {unloading.spots.Count}");
+Console.WriteLine($"  gizmos: {string.Join(", ", extra.GetGizmos().OfType<Command>().Select(g => g.defaultLabel))}");
+SpotGizmo(critical, "Copy settings").ProcessInput();
+SpotGizmo(extra, "Paste settings").ProcessInput();
+Console.WriteLine($"  after copying the Critical spot's settings and pasting them: {extra.settings.Priority}, accepts {Accepted(extra)}");
+Find.Selector.SelectedObjects.AddRange(new object[] { normal, extra });
+SpotGizmo(normal, "Link").ProcessInput();
+Find.Selector.SelectedObjects.Clear();
+Console.WriteLine($"  linked with the Normal spot: accepts {Accepted(extra)}; inspect string \"{extra.GetInspectString()}\"");
+SpotGizmo(extra, "Unlink").ProcessInput();
+Console.WriteLine($"  unlinked: accepts {Accepted(extra)}; inspect string \"{extra.GetInspectString()}\"");
+extra.Destroy();
+Console.WriteLine($"  destroyed; spots on the map: {unloading.spots.Count}");

@@ -19,12 +19,16 @@ namespace Verse
         /// <summary>The stand-in's own assembly and every mod assembly loaded so far.</summary>
         public static List<Assembly> assemblies = new List<Assembly> { typeof(ModLoader).Assembly };
 
-        /// <summary>The game's own keyed strings, loaded once before any mod's.</summary>
+        /// <summary>The game's own keyed strings and defs, loaded once before any mod's.</summary>
         static ModLoader()
         {
-            foreach (string name in typeof(ModLoader).Assembly.GetManifestResourceNames().Where(n => n.StartsWith("Keyed/")))
+            foreach (string name in typeof(ModLoader).Assembly.GetManifestResourceNames())
                 using (Stream s = typeof(ModLoader).Assembly.GetManifestResourceStream(name))
-                    LoadKeyed(XDocument.Load(s));
+                {
+                    XDocument doc = XDocument.Load(s);
+                    if (name.StartsWith("Keyed/")) LoadKeyed(doc);
+                    else foreach (XElement el in doc.Root.Elements()) LoadDef(el);
+                }
         }
 
         /// <summary>

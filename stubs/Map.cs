@@ -126,7 +126,7 @@ namespace Verse
         {
             IntVec3 cell = center;
             if (mode == ThingPlaceMode.Near && !CellFinder.TryFindRandomCellNear(center, map, 3,
-                    c => !map.ThingsAt(c).Any(t => !(t is Pawn) && !(t is Building)), out cell))
+                    c => map.ThingsAt(c).All(t => t is Pawn || t is Building || t.def == thing.def && t.def.stackable), out cell))
                 return false;
             Thing same = map.ThingsAt(cell).FirstOrDefault(t => t.def == thing.def && t.def.stackable);
             if (same != null && !(thing is Pawn)) { same.stackCount += thing.stackCount; return true; }

@@ -117,7 +117,7 @@ namespace RimWorld
         {
             yield return new Command_Action
             {
-                defaultLabel = "LinkStorageSettings",
+                defaultLabel = "LinkStorageSettings".Translate(),
                 action = () =>
                 {
                     StorageGroup group = member.Group ?? new StorageGroup { map = member.Map };
@@ -130,7 +130,7 @@ namespace RimWorld
             if (member.Group != null)
                 yield return new Command_Action
                 {
-                    defaultLabel = "UnlinkStorageSettings",
+                    defaultLabel = "UnlinkStorageSettings".Translate(),
                     action = () =>
                     {
                         member.ThingStoreSettings.CopyFrom(member.Group.GetStoreSettings());
@@ -151,15 +151,15 @@ namespace RimWorld
         {
             yield return new Command_Action
             {
-                defaultLabel = "CommandCopyZoneSettingsLabel",
+                defaultLabel = "CommandCopyZoneSettingsLabel".Translate(),
                 action = () => { clipboard = new StorageSettings(); clipboard.CopyFrom(s); }
             };
             Command_Action paste = new Command_Action
             {
-                defaultLabel = "CommandPasteZoneSettingsLabel",
+                defaultLabel = "CommandPasteZoneSettingsLabel".Translate(),
                 action = () => s.CopyFrom(clipboard)
             };
-            if (clipboard == null) paste.Disable("ClipboardEmpty");
+            if (clipboard == null) paste.Disable("ClipboardEmpty".Translate());
             yield return paste;
         }
     }
