@@ -1,11 +1,17 @@
 using System;
 using System.IO;
+using System.Linq;
 using QuariRo;
+using RimWorld;
 using Verse;
+using Xunit;
+
+// The game's state is static (maps, the held queue key, the clipboard), so tests run one by one.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace QuariRo.Tests
 {
-    /// <summary>Loads the mod folder at the repo root once, as the game does at startup.</summary>
+    /// <summary>Loads the mod folder at the repo root once, as the game does at startup, and sets up scenes.</summary>
     internal static class Game
     {
         private static readonly Lazy<bool> loaded = new Lazy<bool>(() =>
@@ -17,5 +23,58 @@ namespace QuariRo.Tests
         });
 
         public static void Load() => _ = loaded.Value;
+
+        /// <summary>A new map, the only one the game ticks; the queue key is released.</summary>
+        public static Map NewMap(int sizeX = 12, int sizeZ = 12)
+        {
+            Load();
+            Find.Maps.Clear();
+            Map map = new Map(sizeX, sizeZ);
+            Find.Maps.Add(map);
+            KeyBindingDefOf.QueueOrder.IsDown = false;
+            return map;
+        }
+
+        public static Thing Goods(string def, int count = 1)
+        {
+            Thing thing = ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed(def));
+            thing.stackCount = count;
+            return thing;
+        }
+
+        /// <summary>A colony pawn of the def spawned at the cell, carrying the goods.</summary>
+        public static Pawn Pawn(Map map, string def, IntVec3 at, params Thing[] carried)
+        {
+            Pawn pawn = (Pawn)ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed(def));
+            pawn.Name = def;
+            pawn.SetFaction(Faction.OfPlayer);
+            foreach (Thing thing in carried) pawn.inventory.innerContainer.TryAdd(thing);
+            return (Pawn)GenSpawn.Spawn(pawn, at, map, default);
+        }
+
+        /// <summary>A spot with the priority that accepts the named defs, or everything when none are named.</summary>
+        public static Building_CaravanUnloadingSpot Spot(Map map, IntVec3 at, StoragePriority priority = StoragePriority.Normal, params string[] accepts)
+        {
+            var spot = (Building_CaravanUnloadingSpot)GenSpawn.Spawn(DefsOf.CaravanUnloadingSpot, at, map);
+            spot.settings.Priority = priority;
+            if (accepts.Length > 0)
+            {
+                spot.settings.allowAll = false;
+                foreach (string def in accepts) spot.settings.allowed.Add(DefDatabase<ThingDef>.GetNamed(def));
+            }
+            return spot;
+        }
+
+        /// <summary>Ticks the game until the pawns have no job left, at most 2000 ticks.</summary>
+        public static void TickUntilIdle(params Pawn[] pawns)
+        {
+            for (int i = 0; i < 2000 && pawns.Any(p => p.jobs.curJob != null || p.jobs.jobQueue.Count > 0); i++)
+                Find.DoSingleTick();
+        }
+
+        /// <summary>The labels of the goods lying within three cells of the cell, where drops land.</summary>
+        public static string[] GoodsNear(Map map, IntVec3 cell)
+            => map.things.Where(t => !(t is Pawn) && !(t is Building) && t.Position.InHorDistOf(cell, 3))
+                  .Select(t => t.Label).OrderBy(l => l).ToArray();
     }
 }
