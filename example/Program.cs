@@ -154,3 +154,75 @@ SpotGizmo(extra, "Unlink").ProcessInput();
 Console.WriteLine($"  unlinked: accepts {Accepted(extra)}; inspect string \"{extra.GetInspectString()}\"");
 extra.Destroy();
 Console.WriteLine($"  destroyed; spots on the map: {unloading.spots.Count}");
+
+// "Unload animal": Dan right-clicks a yak. He ropes it and the yak close by whose cargo a spot
+// accepts, leads both to the meal spot and the steel spot, then to the pen. A yak that carries
+// only medicine, which no spot accepts, stays; its menu says why.
+Console.WriteLine();
+Console.WriteLine("\"Unload animal\" on a rope-managed pack animal:");
+map = new Map(14, 10);
+Find.Maps.Clear();
+Find.Maps.Add(map);
+void PrintAnimals(params Pawn[] animals)
+{
+    foreach (Pawn a in animals)
+        Console.WriteLine($"  {a.Label} stands at {a.Position}, {(a.roping.IsRoped ? "roped by " + a.roping.RopedByPawn.Label : "not roped")}, carries {Carries(a)}");
+}
+void PrintAnimalMenu(Pawn animal, Pawn p)
+{
+    foreach (FloatMenuOption o in animal.GetFloatMenuOptions(p))
+        Console.WriteLine($"  {p.Label} right-clicks {animal.Label}: \"{o.Label}\"{(o.Disabled ? " (disabled)" : "")}");
+}
+Building_CaravanUnloadingSpot mealSpot = MakeSpot(new IntVec3(7, 8));
+mealSpot.settings.allowAll = false;
+mealSpot.settings.allowed.Add(Def("Meal"));
+Building_CaravanUnloadingSpot steelSpot = MakeSpot(new IntVec3(10, 2));
+steelSpot.settings.allowAll = false;
+steelSpot.settings.allowed.Add(Def("Steel"));
+Thing pen = GenSpawn.Spawn(Def("PenMarker"), new IntVec3(13, 8), map);
+Console.WriteLine($"  a spot for meals at {mealSpot.Position}, one for steel at {steelSpot.Position}, a {pen.Label} at {pen.Position}");
+Pawn dan = MakePawn("Human", "Dan", new IntVec3(1, 1));
+Pawn yakA = MakePawn("Yak", "Yak A", new IntVec3(3, 4), Goods("Meal", 6), Goods("Steel", 30));
+Pawn yakB = MakePawn("Yak", "Yak B", new IntVec3(5, 1), Goods("Steel", 10), Goods("Medicine", 4));
+Pawn yakC = MakePawn("Yak", "Yak C", new IntVec3(2, 6), Goods("Medicine", 3));
+Pawn mule2 = MakePawn("Mule", "Mule", new IntVec3(4, 6), Goods("Steel", 5));
+PrintAnimals(yakA, yakB, yakC);
+PrintAnimalMenu(yakA, dan);
+PrintAnimalMenu(yakC, dan);
+Console.WriteLine($"  right-click on the mule (not rope-managed): {mule2.GetFloatMenuOptions(dan).Count()} options");
+Console.WriteLine("  Dan picks \"Unload Yak A\":");
+yakA.GetFloatMenuOptions(dan).First().Chosen();
+Console.WriteLine($"  Dan's job: {dan.jobs.curJob}");
+// Ticks until the roper has roped his group and planned its tasks, prints the plan, then ticks on.
+void PlanThenTickUntilIdle(Pawn roper)
+{
+    UnloadingMapComponent mc = map.GetComponent<UnloadingMapComponent>();
+    for (int i = 0; i < 1000 && !mc.taskLists.ContainsKey(roper); i++) Find.DoSingleTick();
+    Console.WriteLine($"  {roper.Label} has roped {string.Join(", ", roper.roping.Ropees.Select(r => r.Label))}; his task list:");
+    Console.Write("    " + mc.taskLists[roper].ToString().TrimEnd().Replace("\n", "\n    ") + "\n");
+    TickUntilIdle(roper);
+}
+Pawn eve = MakePawn("Human", "Eve", new IntVec3(0, 9));
+PrintAnimalMenu(yakA, eve);
+PlanThenTickUntilIdle(dan);
+PrintGoods();
+PrintAnimals(yakA, yakB, yakC);
+Console.WriteLine($"  Dan stands at {dan.Position}");
+
+// With no pen on the map, the yak is led to a hitching post instead.
+Console.WriteLine();
+Console.WriteLine("\"Unload animal\" with no pen but a hitching post:");
+map = new Map(14, 10);
+Find.Maps.Clear();
+Find.Maps.Add(map);
+steelSpot = MakeSpot(new IntVec3(10, 2));
+Thing post = GenSpawn.Spawn(Def("HitchingPost"), new IntVec3(2, 8), map);
+Console.WriteLine($"  a spot at {steelSpot.Position}, a {post.Label} at {post.Position}");
+dan = MakePawn("Human", "Dan", new IntVec3(1, 1));
+Pawn yakD = MakePawn("Yak", "Yak D", new IntVec3(4, 3), Goods("Steel", 12));
+PrintAnimalMenu(yakD, dan);
+yakD.GetFloatMenuOptions(dan).First().Chosen();
+PlanThenTickUntilIdle(dan);
+PrintGoods();
+PrintAnimals(yakD);
+Console.WriteLine($"  Dan stands at {dan.Position}");

@@ -32,6 +32,8 @@ namespace Verse
         public bool stackable = true;
         public bool ropeManaged;
         public bool isHitchingPost;
+        /// <summary>The component classes each thing of this def gets when it is made.</summary>
+        public List<Type> comps;
         public BuildingProperties building;
         public RaceProperties race;
     }

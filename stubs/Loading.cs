@@ -97,19 +97,24 @@ namespace Verse
                     Log.Error("No field " + name + " in " + obj.GetType().Name);
                     continue;
                 }
-                object value;
-                if (type == typeof(string)) value = child.Value;
-                else if (type == typeof(Type)) value = ResolveType(child.Value);
-                else if (type.IsEnum) value = Enum.Parse(type, child.Value, true);
-                else if (typeof(IConvertible).IsAssignableFrom(type)) value = Convert.ChangeType(child.Value, type, CultureInfo.InvariantCulture);
-                else
-                {
-                    value = Activator.CreateInstance(type);
-                    Fill(value, child);
-                }
+                object value = Parse(type, child);
                 if (field != null) field.SetValue(obj, value);
                 else prop.SetValue(obj, value);
             }
+        }
+
+        /// <summary>A value of the type from the element's text, its fields, or its li items for a list.</summary>
+        private static object Parse(Type type, XElement el)
+        {
+            if (type == typeof(string)) return el.Value;
+            if (type == typeof(Type)) return ResolveType(el.Value);
+            if (type.IsEnum) return Enum.Parse(type, el.Value, true);
+            if (typeof(IConvertible).IsAssignableFrom(type)) return Convert.ChangeType(el.Value, type, CultureInfo.InvariantCulture);
+            object value = Activator.CreateInstance(type);
+            if (value is System.Collections.IList list)
+                foreach (XElement li in el.Elements("li")) list.Add(Parse(type.GetGenericArguments()[0], li));
+            else Fill(value, el);
+            return value;
         }
 
         private static void FillDefOf(Type defOf)

@@ -101,6 +101,16 @@ namespace Verse
     {
         public List<ThingComp> comps = new List<ThingComp>();
         protected Building() { }
+        public override void PostMake()
+        {
+            base.PostMake();
+            foreach (Type t in def.comps ?? new List<Type>())
+            {
+                var comp = (ThingComp)Activator.CreateInstance(t);
+                comp.parent = this;
+                comps.Add(comp);
+            }
+        }
         public T GetComp<T>() where T : class => comps.OfType<T>().FirstOrDefault();
     }
 
