@@ -186,7 +186,8 @@ namespace Verse
         public Pawn pawn;
         public Pawn RopedByPawn { get; private set; }
         public List<Pawn> Ropees { get; } = new List<Pawn>();
-        public bool HasAnyRope => Ropees.Count > 0;
+        /// <summary>A rope on this pawn, or from it to another.</summary>
+        public bool HasAnyRope => IsRoped || Ropees.Count > 0;
         public bool IsRoped => RopedByPawn != null;
         public Pawn_RopeTracker(Pawn pawn) { this.pawn = pawn; }
         public void RopePawn(Pawn ropee)
