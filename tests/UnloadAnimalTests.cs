@@ -89,5 +89,60 @@ namespace QuariRo.Tests
             Assert.Equal("EvsaLin_UH.UnloadAnimal".Translate(yak) + ": " + "ReservedBy".Translate("", other), UnloadOption(yak, colonist).Label);
             Assert.Equal("EvsaLin_UH.UnloadAnimal".Translate(yak), UnloadOption(yak, other).Label);
         }
+
+        [Fact]
+        public void OnlyNearbyCalmUnropedColonyYaksWhoseCargoASpotAcceptsAreRopedAlong()
+        {
+            Map map = NewMap();
+            Spot(map, new IntVec3(10, 10), StoragePriority.Normal, "Steel");
+            Pawn colonist = Pawn(map, "Human", new IntVec3(1, 1));
+            Pawn clicked = Pawn(map, "Yak", new IntVec3(3, 3), Goods("Steel"));
+            Pawn along = Pawn(map, "Yak", new IntVec3(4, 4), Goods("Steel"), Goods("Meal"));
+            Pawn nothingAccepted = Pawn(map, "Yak", new IntVec3(2, 4), Goods("Meal"));
+            Pawn mule = Pawn(map, "Mule", new IntVec3(4, 2), Goods("Steel"));
+            Pawn wild = Pawn(map, "Yak", new IntVec3(5, 3), Goods("Steel"));
+            wild.SetFaction(null);
+            Pawn downed = Pawn(map, "Yak", new IntVec3(5, 5), Goods("Steel"));
+            downed.Downed = true;
+            Pawn berserk = Pawn(map, "Yak", new IntVec3(3, 5), Goods("Steel"));
+            berserk.MentalState = new MentalState { def = DefDatabase<MentalStateDef>.GetNamed("Berserk") };
+            Pawn other = Pawn(map, "Human", new IntVec3(6, 6));
+            Pawn ropedByOther = Pawn(map, "Yak", new IntVec3(6, 5), Goods("Steel"));
+            other.roping.RopePawn(ropedByOther);
+            Pawn reserved = Pawn(map, "Yak", new IntVec3(2, 5), Goods("Steel"));
+            other.Reserve(reserved, new Job());
+
+            UnloadOption(clicked, colonist).Chosen();
+            UnloadingMapComponent unloading = TickUntilPlanned(map, colonist);
+
+            Assert.Equal(new[] { clicked, along }, unloading.groups[colonist]);
+            Assert.Equal(new[] { clicked, along }, colonist.roping.Ropees);
+            Assert.Same(other, ropedByOther.roping.RopedByPawn);
+        }
+
+        [Fact]
+        public void AnimalsAreLedToAReachablePenBeforeAHitchingPostAndToAPostWhenThereIsNoPen()
+        {
+            Map map = NewMap();
+            var spot = Spot(map, new IntVec3(10, 1));
+            Thing post = GenSpawn.Spawn(DefDatabase<ThingDef>.GetNamed("HitchingPost"), new IntVec3(2, 10), map);
+            Pawn colonist = Pawn(map, "Human", new IntVec3(1, 1));
+            Pawn yak = Pawn(map, "Yak", new IntVec3(3, 3), Goods("Steel", 12));
+            UnloadingMapComponent unloading = map.GetComponent<UnloadingMapComponent>();
+
+            UnloadOption(yak, colonist).Chosen();
+            TickUntilIdle(colonist);
+            Assert.Equal(new[] { "steel x12" }, GoodsNear(map, spot.Position));
+            Assert.True(yak.Position.InHorDistOf(post.Position, 2.9f));
+            Assert.False(yak.roping.IsRoped);
+
+            Thing pen = GenSpawn.Spawn(DefDatabase<ThingDef>.GetNamed("PenMarker"), new IntVec3(11, 11), map);
+            var toPen = Assert.IsType<Task_TakeToPen>(unloading.GetTaskListForLeadingRopeesToPen(colonist, new() { yak }).list.Single());
+            Assert.Same(pen, toPen.building);
+            foreach (IntVec3 c in new[] { new IntVec3(10, 11), new IntVec3(10, 10), new IntVec3(11, 10) }) map.SetWall(c);
+            Assert.Same(post, Assert.IsType<Task_RopeToHitchingPost>(unloading.GetTaskListForLeadingRopeesToPen(colonist, new() { yak }).list.Single()).building);
+            post.Destroy();
+            Assert.Empty(unloading.GetTaskListForLeadingRopeesToPen(colonist, new() { yak }).list);
+        }
     }
 }
