@@ -72,6 +72,9 @@ namespace QuariRo.Tests
                 Find.DoSingleTick();
         }
 
+        /// <summary>The labels of what the pawn carries.</summary>
+        public static string Carried(Pawn pawn) => string.Join(", ", pawn.inventory.innerContainer.Select(t => t.Label));
+
         /// <summary>The labels of the goods lying within three cells of the cell, where drops land.</summary>
         public static string[] GoodsNear(Map map, IntVec3 cell)
             => map.things.Where(t => !(t is Pawn) && !(t is Building) && t.Position.InHorDistOf(cell, 3))

@@ -9,8 +9,6 @@ namespace QuariRo.Tests
 {
     public class UnloadAnimalTests
     {
-        private static string Carried(Pawn pawn) => string.Join(", ", pawn.inventory.innerContainer.Select(t => t.Label));
-
         private static FloatMenuOption UnloadOption(Pawn animal, Pawn colonist) => animal.GetFloatMenuOptions(colonist).SingleOrDefault();
 
         /// <summary>Ticks until the roper has planned his group's tasks, at most 1000 ticks.</summary>

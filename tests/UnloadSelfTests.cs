@@ -9,8 +9,6 @@ namespace QuariRo.Tests
 {
     public class UnloadSelfTests
     {
-        private static string Carried(Pawn pawn) => string.Join(", ", pawn.inventory.innerContainer.Select(t => t.Label));
-
         private static Command UnloadGizmo(Pawn pawn)
             => pawn.GetGizmos().OfType<Command>().SingleOrDefault(g => g.defaultLabel == "EvsaLin_UH.UnloadSelf".Translate());
 
