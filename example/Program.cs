@@ -50,14 +50,15 @@ Thing Goods(string def, int count)
     t.stackCount = count;
     return t;
 }
-Pawn MakePawn(string def, string name, IntVec3 at, params Thing[] carried)
+Pawn Traveller(string def, string name, params Thing[] carried)
 {
     Pawn p = (Pawn)ThingMaker.MakeThing(Def(def));
     p.Name = name;
     p.SetFaction(Faction.OfPlayer);
     foreach (Thing t in carried) p.inventory.innerContainer.TryAdd(t);
-    return (Pawn)GenSpawn.Spawn(p, at, map, default);
+    return p;
 }
+Pawn MakePawn(string def, string name, IntVec3 at, params Thing[] carried) => (Pawn)GenSpawn.Spawn(Traveller(def, name, carried), at, map, default);
 Building_CaravanUnloadingSpot MakeSpot(IntVec3 at) => (Building_CaravanUnloadingSpot)GenSpawn.Spawn(DefsOf.CaravanUnloadingSpot, at, map);
 string Carries(Pawn p) => string.Join(", ", p.inventory.innerContainer.Select(t => t.Label).DefaultIfEmpty("nothing"));
 void TickUntilIdle(params Pawn[] pawns)
@@ -226,3 +227,70 @@ PlanThenTickUntilIdle(dan);
 PrintGoods();
 PrintAnimals(yakD);
 Console.WriteLine($"  Dan stands at {dan.Position}");
+
+// A caravan enters a home map with "unload individually": the colonists rope the yaks nearest to
+// them, the yaks drop at the spots and go to the pen, the mule unloads itself, the prisoner waits.
+Console.WriteLine();
+Console.WriteLine("A caravan enters the home map with \"unload individually\":");
+map = new Map(20, 14) { IsPlayerHome = true };
+Find.Maps.Clear();
+Find.Maps.Add(map);
+Building_CaravanUnloadingSpot MakeSpotFor(IntVec3 at, StoragePriority priority, params string[] accepts)
+{
+    Building_CaravanUnloadingSpot spot = MakeSpot(at);
+    spot.settings.Priority = priority;
+    spot.settings.allowAll = accepts.Length == 0;
+    foreach (string d in accepts) spot.settings.allowed.Add(Def(d));
+    return spot;
+}
+mealSpot = MakeSpotFor(new IntVec3(10, 3), StoragePriority.Critical, "Meal");
+Building_CaravanUnloadingSpot anySpot = MakeSpotFor(new IntVec3(10, 10), StoragePriority.Normal);
+pen = GenSpawn.Spawn(Def("PenMarker"), new IntVec3(17, 7), map);
+Console.WriteLine($"  a Critical spot for meals at {mealSpot.Position}, a Normal spot for everything at {anySpot.Position}, a {pen.Label} at {pen.Position}");
+Caravan caravan = new Caravan();
+Pawn[] members =
+{
+    Traveller("Human", "Ann", Goods("Steel", 20)),
+    Traveller("Human", "Bob", Goods("Meal", 5)),
+    Traveller("Mule", "Mule", Goods("Steel", 10), Goods("Medicine", 3)),
+    Traveller("Yak", "Yak A", Goods("Meal", 4), Goods("Steel", 7)),
+    Traveller("Yak", "Yak B", Goods("Steel", 8)),
+    Traveller("Human", "Pat (prisoner)"),
+};
+members[5].SetFaction(null);
+members[5].guest.IsPrisoner = true;
+foreach (Pawn p in members) caravan.AddPawn(p);
+void PrintMembers()
+{
+    foreach (Pawn p in members)
+        Console.WriteLine($"  {p.Label} stands at {p.Position}, carries {Carries(p)}");
+}
+IntVec3 EdgeCell(Pawn p) => new IntVec3(1, 2 + 2 * Array.IndexOf(members, p));
+CaravanEnterMapUtility.Enter(caravan, map, EdgeCell, CaravanDropInventoryMode.UnloadIndividually, false);
+Console.WriteLine("  on arrival:");
+PrintMembers();
+unloading = map.GetComponent<UnloadingMapComponent>();
+foreach (Pawn roper in unloading.groups.Keys)
+    Console.WriteLine($"  {roper.Label} ropes {string.Join(", ", unloading.groups[roper].Select(a => a.Label).DefaultIfEmpty("no animal"))}; task list:\n    "
+        + unloading.taskLists[roper].ToString().TrimEnd().Replace("\n", "\n    "));
+TickUntilIdle(members);
+PrintGoods();
+PrintMembers();
+Console.WriteLine($"  {members[5].Label} waits instead of escaping for {members[5].guest.waitInsteadOfEscapingTicks} ticks");
+Console.WriteLine($"  the caravan is {(caravan.Destroyed ? "destroyed" : "not destroyed")} and holds {caravan.PawnsListForReading.Count} pawns");
+
+// The game's own "drop instantly": every inventory falls where the pawn arrives, no spot is used.
+Console.WriteLine();
+Console.WriteLine("A caravan enters the home map with \"drop instantly\":");
+map = new Map(20, 14) { IsPlayerHome = true };
+Find.Maps.Clear();
+Find.Maps.Add(map);
+MakeSpotFor(new IntVec3(10, 10), StoragePriority.Normal);
+pen = GenSpawn.Spawn(Def("PenMarker"), new IntVec3(17, 7), map);
+caravan = new Caravan();
+members = new[] { Traveller("Human", "Cay", Goods("Steel", 15)), Traveller("Yak", "Yak E", Goods("Meal", 6)) };
+foreach (Pawn p in members) caravan.AddPawn(p);
+CaravanEnterMapUtility.Enter(caravan, map, EdgeCell, CaravanDropInventoryMode.DropInstantly, false);
+PrintGoods();
+PrintMembers();
+Console.WriteLine($"  jobs: {string.Join(", ", members.Select(p => p.Label + ": " + (p.jobs.curJob?.ToString() ?? "none")))}; the caravan is {(caravan.Destroyed ? "destroyed" : "not destroyed")}");
