@@ -278,6 +278,10 @@ PrintGoods();
 PrintMembers();
 Console.WriteLine($"  {members[5].Label} waits instead of escaping for {members[5].guest.waitInsteadOfEscapingTicks} ticks");
 Console.WriteLine($"  the caravan is {(caravan.Destroyed ? "destroyed" : "not destroyed")} and holds {caravan.PawnsListForReading.Count} pawns");
+Console.WriteLine($"  task lists kept after the work: {unloading.taskLists.Count}, groups: {unloading.groups.Count}");
+int waited = 0;
+while (waited < 300 && unloading.taskLists.Count > 0) { Find.DoSingleTick(); waited++; }
+Console.WriteLine($"  {waited} ticks later, at the component's garbage collection (every 300 ticks, offset by the map id {map.uniqueID}): task lists {unloading.taskLists.Count}, groups {unloading.groups.Count}");
 
 // The game's own "drop instantly": every inventory falls where the pawn arrives, no spot is used.
 Console.WriteLine();
