@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Xml.Linq;
 using HarmonyLib;
 using QuariRo;
 using RimWorld;
@@ -298,3 +299,50 @@ CaravanEnterMapUtility.Enter(caravan, map, EdgeCell, CaravanDropInventoryMode.Dr
 PrintGoods();
 PrintMembers();
 Console.WriteLine($"  jobs: {string.Join(", ", members.Select(p => p.Label + ": " + (p.jobs.curJob?.ToString() ?? "none")))}; the caravan is {(caravan.Destroyed ? "destroyed" : "not destroyed")}");
+
+// Saving and loading in the middle of an unload: the map goes to an XML file through the
+// stand-in's Scribe, is loaded as a new map, and the unload goes on from where it was.
+Console.WriteLine();
+Console.WriteLine("Saving and loading in the middle of an unload:");
+map = new Map(20, 14) { IsPlayerHome = true };
+Find.Maps.Clear();
+Find.Maps.Add(map);
+mealSpot = MakeSpotFor(new IntVec3(10, 3), StoragePriority.Critical, "Meal");
+anySpot = MakeSpotFor(new IntVec3(10, 10), StoragePriority.Normal);
+Find.Selector.SelectedObjects.AddRange(new object[] { mealSpot, anySpot });
+SpotGizmo(mealSpot, "Link").ProcessInput();
+Find.Selector.SelectedObjects.Clear();
+anySpot = MakeSpotFor(new IntVec3(14, 12), StoragePriority.Normal);
+GenSpawn.Spawn(Def("PenMarker"), new IntVec3(17, 7), map);
+Console.WriteLine($"  a Critical spot for meals at {mealSpot.Position} linked with a spot at (10, 10) ({mealSpot.GetInspectString()}), a Normal spot at {anySpot.Position}, a pen marker at (17, 7)");
+caravan = new Caravan();
+members = new[] { Traveller("Human", "Dan", Goods("Meal", 3), Goods("Steel", 6)), Traveller("Yak", "Yak F", Goods("Steel", 9), Goods("Meal", 2)), Traveller("Mule", "Mule", Goods("Medicine", 2)) };
+foreach (Pawn p in members) caravan.AddPawn(p);
+CaravanEnterMapUtility.Enter(caravan, map, EdgeCell, CaravanDropInventoryMode.UnloadIndividually, false);
+for (int i = 0; i < 12; i++) Find.DoSingleTick();
+string DanState(Map m)
+{
+    UnloadingMapComponent mc = m.GetComponent<UnloadingMapComponent>();
+    Pawn d = mc.taskLists.Keys.First(p => p.Name == "Dan");
+    return $"Dan at {d.Position}, job {d.jobs.curJob}, {d.jobs.jobQueue.Count} queued, ropes {string.Join(", ", d.roping.Ropees.Select(r => r.Label))}, "
+        + $"task {mc.taskLists[d].curTaskIndex + 1} of {mc.taskLists[d].Count}, group {string.Join(", ", mc.groups[d].Select(a => a.Label))}";
+}
+Console.WriteLine("  after 12 ticks: " + DanState(map));
+PrintMembers();
+string savePath = Path.Combine(Path.GetTempPath(), "quariro-example-map.xml");
+map.SaveToFile(savePath);
+var saved = XElement.Load(savePath);
+Console.WriteLine($"  saved to {savePath}: {saved.Descendants("li").Count(li => li.Attribute("Class")?.Value == typeof(Building_CaravanUnloadingSpot).FullName)} spots, "
+    + $"{saved.Descendants("storageGroups").Elements().Count()} storage group, groups of {saved.Descendants("groups").Elements("keys").Elements().Count()} roper(s), "
+    + $"task lists of {saved.Descendants("taskLists").Elements("keys").Elements().Count()} pawn(s)");
+map = Map.LoadFromFile(savePath);
+Find.Maps.Clear();
+Find.Maps.Add(map);
+unloading = map.GetComponent<UnloadingMapComponent>();
+Console.WriteLine("  loaded: " + DanState(map));
+Console.WriteLine($"  loaded spots: {string.Join("; ", unloading.spots.Select(s => $"{s.Position} {s.settings.Priority} {s.GetInspectString()}".TrimEnd()))}");
+members = members.Select(m => map.things.OfType<Pawn>().First(p => p.Name == m.Name)).ToArray();
+TickUntilIdle(members);
+PrintGoods();
+PrintMembers();
+File.Delete(savePath);

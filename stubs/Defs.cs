@@ -168,7 +168,7 @@ namespace RimWorld
 
     public class Pawn_GuestTracker
     {
-        public bool IsPrisoner { get; set; }
+        public bool IsPrisoner;
         public int waitInsteadOfEscapingTicks;
         public void WaitInsteadOfEscapingForDefaultTicks() => waitInsteadOfEscapingTicks = 25000;
     }

@@ -19,10 +19,29 @@ namespace Verse.AI
         public MentalStateDef def;
     }
 
-    public class Job
+    public class Job : IExposable
     {
         public JobDef def;
         public LocalTargetInfo targetA, targetB, targetC;
+        public void ExposeData()
+        {
+            string defName = def?.defName;
+            Scribe_Values.Look(ref defName, "def");
+            if (Scribe.mode == LoadSaveMode.LoadingVars) def = DefDatabase<JobDef>.GetNamed(defName);
+            LookTarget(ref targetA, "targetA");
+            LookTarget(ref targetB, "targetB");
+            LookTarget(ref targetC, "targetC");
+        }
+        /// <summary>A target is a thing, saved as a reference, or a cell.</summary>
+        private static void LookTarget(ref LocalTargetInfo target, string label)
+        {
+            Thing thing = target.Thing;
+            IntVec3 cell = thing == null && target.IsValid ? target.Cell : IntVec3.Invalid;
+            Scribe_References.Look(ref thing, label);
+            Scribe_Values.Look(ref cell, label + "Cell");
+            if (Scribe.mode == LoadSaveMode.LoadingVars && cell != IntVec3.Invalid) target = LocalTargetInfo.FromCell(cell);
+            if (Scribe.mode == LoadSaveMode.ResolvingCrossRefs && thing != null) target = thing;
+        }
         public void SetTarget(TargetIndex ind, LocalTargetInfo pack)
         {
             if (ind == TargetIndex.A) targetA = pack;
@@ -69,7 +88,45 @@ namespace Verse.AI
         public Job curJob;
         public JobDriver curDriver;
         public JobQueue jobQueue = new JobQueue();
+        private int loadedToilIndex;
+        private List<Thing> loadedReservations;
         public Pawn_JobTracker(Pawn pawn) { this.pawn = pawn; }
+
+        /// <summary>The current job, the toil it is at, what it reserved, and the queue.</summary>
+        public void ExposeData()
+        {
+            Scribe_Deep.Look(ref curJob, "curJob");
+            int toil = curDriver?.CurToilIndex ?? -1;
+            Scribe_Values.Look(ref toil, "curToilIndex");
+            List<Thing> reserved = pawn.Map?.reservationManager.reservations
+                .Where(r => r.claimant == pawn && r.job == curJob && r.target.Thing != null).Select(r => r.target.Thing).ToList();
+            Scribe_Collections.Look(ref reserved, "reserved", LookMode.Reference);
+            List<Job> queued = jobQueue.Select(q => q.job).ToList();
+            Scribe_Collections.Look(ref queued, "jobQueue", LookMode.Deep);
+            if (Scribe.mode == LoadSaveMode.LoadingVars)
+            {
+                loadedToilIndex = toil;
+                foreach (Job j in queued) jobQueue.EnqueueLast(j);
+            }
+            if (Scribe.mode == LoadSaveMode.ResolvingCrossRefs) loadedReservations = reserved;
+        }
+
+        /// <summary>Once the loaded map is spawned: reserves again and goes on at the saved toil.</summary>
+        public void ResumeAfterLoad()
+        {
+            if (curJob == null) return;
+            foreach (Thing t in loadedReservations ?? new List<Thing>()) pawn.Map.reservationManager.Reserve(pawn, curJob, t);
+            curDriver = MakeDriver(curJob);
+            curDriver.Resume(loadedToilIndex);
+        }
+
+        private JobDriver MakeDriver(Job job)
+        {
+            var driver = (JobDriver)Activator.CreateInstance(job.def.driverClass);
+            driver.pawn = pawn;
+            driver.job = job;
+            return driver;
+        }
 
         public void StopAll()
         {
@@ -87,9 +144,7 @@ namespace Verse.AI
         public void StartJob(Job job)
         {
             curJob = job;
-            curDriver = (JobDriver)Activator.CreateInstance(job.def.driverClass);
-            curDriver.pawn = pawn;
-            curDriver.job = job;
+            curDriver = MakeDriver(job);
             if (!curDriver.TryMakePreToilReservations(false))
             {
                 EndCurrentJob(JobCondition.Incompletable, false);
@@ -153,6 +208,16 @@ namespace Verse.AI
         public void Setup()
         {
             toils = MakeNewToils().ToList();
+            ReadyForNextToil();
+        }
+
+        public int CurToilIndex => curToilIndex;
+
+        /// <summary>After loading: the toils are made again and the saved one starts over.</summary>
+        public void Resume(int toilIndex)
+        {
+            toils = MakeNewToils().ToList();
+            curToilIndex = toilIndex - 1;
             ReadyForNextToil();
         }
 

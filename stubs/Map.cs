@@ -44,7 +44,7 @@ namespace Verse
 
     public enum ThingPlaceMode { Direct, Near }
 
-    public class Map
+    public class Map : IExposable
     {
         private static int nextID;
         public int uniqueID = nextID++;
@@ -53,7 +53,8 @@ namespace Verse
         public List<Thing> things = new List<Thing>();
         public List<MapComponent> components = new List<MapComponent>();
         public ReservationManager reservationManager = new ReservationManager();
-        public bool IsPlayerHome { get; set; }
+        public bool IsPlayerHome;
+        private List<Thing> loadedThings;
 
         public Map(int sizeX, int sizeZ)
         {
@@ -62,6 +63,52 @@ namespace Verse
             foreach (Type t in MapComponent.Types)
                 components.Add((MapComponent)Activator.CreateInstance(t, this));
         }
+        private Map() { }
+
+        /// <summary>
+        /// The map's cells, the game's tick, the storage groups its buildings belong to, its
+        /// components and every spawned thing, each with what it holds.
+        /// </summary>
+        public void ExposeData()
+        {
+            Scribe_Values.Look(ref uniqueID, "uniqueID");
+            Scribe_Values.Look(ref Size, "size");
+            Scribe_Values.Look(ref IsPlayerHome, "isPlayerHome");
+            int ticks = Find.TickManager.TicksGame;
+            Scribe_Values.Look(ref ticks, "ticksGame");
+            List<int> wallIndices = Enumerable.Range(0, walls?.Length ?? 0).Where(i => walls[i]).ToList();
+            Scribe_Collections.Look(ref wallIndices, "walls", LookMode.Value);
+            List<StorageGroup> groups = things.OfType<IStorageGroupMember>().Select(m => m.Group).Where(g => g != null).Distinct().ToList();
+            Scribe_Collections.Look(ref groups, "storageGroups", LookMode.Deep);
+            Scribe_Collections.Look(ref components, "components", LookMode.Deep, this);
+            List<Thing> spawned = things.ToList();
+            Scribe_Collections.Look(ref spawned, "things", LookMode.Deep);
+            if (Scribe.mode == LoadSaveMode.LoadingVars)
+            {
+                nextID = Math.Max(nextID, uniqueID + 1);
+                Find.TickManager.TicksGame = ticks;
+                walls = new bool[Size.x * Size.z];
+                foreach (int i in wallIndices) walls[i] = true;
+                foreach (StorageGroup g in groups) g.map = this;
+                foreach (Type t in MapComponent.Types.Where(t => !components.Any(c => c.GetType() == t)))
+                    components.Add((MapComponent)Activator.CreateInstance(t, this));
+                loadedThings = spawned;
+            }
+        }
+
+        public void SaveToFile(string path) => Scribe.Save(this, path, "map");
+
+        /// <summary>Loads a saved map, spawns its things again, links storage groups and resumes jobs.</summary>
+        public static Map LoadFromFile(string path)
+        {
+            Map map = Scribe.Load<Map>(path, "map");
+            foreach (Thing t in map.loadedThings) t.SpawnSetup(map, true);
+            foreach (IStorageGroupMember m in map.things.OfType<IStorageGroupMember>())
+                m.Group?.members.Add(m);
+            foreach (Pawn p in map.things.OfType<Pawn>()) p.jobs.ResumeAfterLoad();
+            return map;
+        }
+
         public T GetComponent<T>() where T : MapComponent => components.OfType<T>().FirstOrDefault();
         public bool InBounds(IntVec3 c) => c.x >= 0 && c.z >= 0 && c.x < Size.x && c.z < Size.z;
         public bool Walkable(IntVec3 c) => InBounds(c) && !walls[c.x * Size.z + c.z];

@@ -106,6 +106,7 @@ namespace RimWorld
         public void ExposeData()
         {
             Scribe_Values.Look(ref loadID, "loadID");
+            nextID = System.Math.Max(nextID, loadID + 1);
             Scribe_Deep.Look(ref settings, "settings", this);
         }
     }

@@ -39,8 +39,16 @@ namespace Verse
         public virtual IEnumerable<FloatMenuOption> GetFloatMenuOptions(Pawn selPawn) { yield break; }
         public virtual void ExposeData()
         {
+            string defName = def?.defName;
+            Scribe_Values.Look(ref defName, "def");
             Scribe_Values.Look(ref thingIDNumber, "id");
             Scribe_Values.Look(ref stackCount, "stackCount");
+            if (Scribe.mode == LoadSaveMode.LoadingVars)
+            {
+                def = DefDatabase<ThingDef>.GetNamed(defName);
+                nextID = Math.Max(nextID, thingIDNumber + 1);
+                PostMake();
+            }
             IntVec3 pos = Position;
             Scribe_Values.Look(ref pos, "pos");
             Position = pos;
@@ -129,10 +137,8 @@ namespace Verse
         public Pawn_RopeTracker roping;
         public Pawn_GuestTracker guest;
         public Pawn_PathFollower pather;
-        public string Name { get; set; }
-        public bool Dead { get; set; }
-        public bool Downed { get; set; }
-        public bool Drafted { get; set; }
+        public string Name;
+        public bool Dead, Downed, Drafted;
         public MentalState MentalState { get; set; }
         public MentalStateDef MentalStateDef => MentalState?.def;
         public RaceProperties RaceProps => def.race;
@@ -165,6 +171,27 @@ namespace Verse
         public override void Tick()
         {
             if (!Dead) jobs.JobTrackerTick();
+        }
+
+        /// <summary>The pawn's state, its inventory, its jobs and the animals it ropes.</summary>
+        public override void ExposeData()
+        {
+            base.ExposeData();
+            Scribe_Values.Look(ref Name, "name");
+            Scribe_Values.Look(ref Dead, "dead");
+            Scribe_Values.Look(ref Downed, "downed");
+            Scribe_Values.Look(ref Drafted, "drafted");
+            Scribe_Values.Look(ref guest.IsPrisoner, "prisoner");
+            Scribe_Values.Look(ref guest.waitInsteadOfEscapingTicks, "waitInsteadOfEscapingTicks");
+            List<Thing> carried = inventory.innerContainer.ToList();
+            Scribe_Collections.Look(ref carried, "inventory", LookMode.Deep);
+            if (Scribe.mode == LoadSaveMode.LoadingVars)
+                foreach (Thing t in carried) inventory.innerContainer.TryAdd(t);
+            jobs.ExposeData();
+            List<Pawn> ropees = roping.Ropees.ToList();
+            Scribe_Collections.Look(ref ropees, "ropees", LookMode.Reference);
+            if (Scribe.mode == LoadSaveMode.ResolvingCrossRefs)
+                foreach (Pawn ropee in ropees) roping.RopePawn(ropee);
         }
     }
 
