@@ -1,0 +1,99 @@
+using System.IO;
+using System.Linq;
+using RimWorld;
+using RimWorld.Planet;
+using Verse;
+using Xunit;
+using static QuariRo.Tests.Game;
+
+namespace QuariRo.Tests
+{
+    public class SavingTests
+    {
+        /// <summary>
+        /// A colonist, a yak and a mule enter a home map with two linked spots (meals only, Critical),
+        /// a spot for everything and a pen, and unload for 12 ticks.
+        /// </summary>
+        private static Map Arrival()
+        {
+            Map map = NewMap(20, 14);
+            map.IsPlayerHome = true;
+            var group = new StorageGroup { map = map };
+            group.AddMember(Spot(map, new IntVec3(10, 3), StoragePriority.Critical, "Meal"));
+            group.AddMember(Spot(map, new IntVec3(10, 10)));
+            Spot(map, new IntVec3(14, 12));
+            GenSpawn.Spawn(DefDatabase<ThingDef>.GetNamed("PenMarker"), new IntVec3(17, 7), map);
+            var caravan = new Caravan();
+            foreach (Pawn p in new[] { Pawn(map, "Human", default, Goods("Meal", 3), Goods("Steel", 6)),
+                                       Pawn(map, "Yak", default, Goods("Steel", 9), Goods("Meal", 2)), Pawn(map, "Mule", default, Goods("Medicine", 2)) })
+            {
+                p.DeSpawn();
+                caravan.AddPawn(p);
+            }
+            CaravanEnterMapUtility.Enter(caravan, map, p => new IntVec3(1, 2 * p.def.defName.Length), CaravanDropInventoryMode.UnloadIndividually, false);
+            for (int i = 0; i < 12; i++) Find.DoSingleTick();
+            return map;
+        }
+
+        private static Map SaveAndLoad(Map map)
+        {
+            string path = Path.Combine(Path.GetTempPath(), "quariro-test-map.xml");
+            map.SaveToFile(path);
+            Map loaded = Map.LoadFromFile(path);
+            File.Delete(path);
+            Find.Maps.Clear();
+            Find.Maps.Add(loaded);
+            return loaded;
+        }
+
+        /// <summary>Where every pawn and good stands once the pawns are idle.</summary>
+        private static string[] Result(Map map)
+        {
+            TickUntilIdle(map.things.OfType<Pawn>().ToArray());
+            return map.things.Where(t => !(t is Building)).Select(t => $"{t.Label} at {t.Position}").OrderBy(s => s).ToArray();
+        }
+
+        [Fact]
+        public void AnUnloadSavedAndLoadedMidwayGoesOnToTheSameResult()
+        {
+            string[] unsaved = Result(Arrival());
+            Assert.Contains("meal x5 at (10, 3)", unsaved);
+
+            Assert.Equal(unsaved, Result(SaveAndLoad(Arrival())));
+        }
+
+        [Fact]
+        public void LoadingRestoresTheSpotsGroupsAndTaskListsWithTheirReferencesLinkedToTheLoadedThings()
+        {
+            Map map = Arrival();
+            UnloadingMapComponent before = map.GetComponent<UnloadingMapComponent>();
+            Pawn colonist = before.groups.Keys.Single();
+            int[] Ids(System.Collections.Generic.IEnumerable<Thing> things) => things.Select(t => t.thingIDNumber).ToArray();
+
+            Map loaded = SaveAndLoad(map);
+
+            UnloadingMapComponent after = loaded.GetComponent<UnloadingMapComponent>();
+            var spots = after.spots;
+            Assert.Equal(3, spots.Count);
+            Assert.Same(spots[0].storageGroup, spots[1].storageGroup);
+            Assert.Equal(2, spots[0].storageGroup.members.Count);
+            Assert.Null(spots[2].storageGroup);
+            Assert.Equal(StoragePriority.Critical, spots[1].GetStoreSettings().Priority);
+            Assert.False(spots[1].Accepts(Goods("Steel")));
+            Assert.True(spots[2].Accepts(Goods("Steel")));
+            Pawn roper = after.groups.Keys.Single();
+            Assert.Same(loaded, roper.Map);
+            Assert.Equal(Ids(before.groups[colonist]), Ids(after.groups[roper]));
+            Assert.All(after.groups[roper], a => Assert.Same(loaded, a.Map));
+            Assert.Equal(Ids(colonist.roping.Ropees), Ids(roper.roping.Ropees));
+            Assert.Equal(Ids(before.taskLists.Keys), Ids(after.taskLists.Keys));
+            TaskList saved = before.taskLists[colonist], list = after.taskLists[roper];
+            Assert.Equal(saved.curTaskIndex, list.curTaskIndex);
+            Assert.Equal(saved.list.Select(t => (t.GetType(), t.state, t.building.thingIDNumber)), list.list.Select(t => (t.GetType(), t.state, t.building.thingIDNumber)));
+            Assert.All(list.list, t => Assert.Same(loaded, t.building.Map));
+            Assert.All(list.list.OfType<Task_UnloadSelfAtSpot>(), t => Assert.All(t.dropList, item => Assert.True(roper.inventory.Contains(item))));
+            Assert.Same(list.list.OfType<Task_TakeToPen>().Single().building.GetComp<CompAnimalPenMarker>(), list.list.OfType<Task_TakeToPen>().Single().comp);
+            Assert.Equal(colonist.jobs.curJob.def, roper.jobs.curJob.def);
+        }
+    }
+}
