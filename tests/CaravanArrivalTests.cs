@@ -10,29 +10,6 @@ namespace QuariRo.Tests
 {
     public class CaravanArrivalTests
     {
-        /// <summary>A home map with a meal spot, a spot for everything and a pen.</summary>
-        private static Map HomeMap()
-        {
-            Map map = NewMap(20, 14);
-            map.IsPlayerHome = true;
-            Spot(map, new IntVec3(10, 3), StoragePriority.Critical, "Meal");
-            Spot(map, new IntVec3(10, 10));
-            GenSpawn.Spawn(DefDatabase<ThingDef>.GetNamed("PenMarker"), new IntVec3(17, 7), map);
-            return map;
-        }
-
-        /// <summary>A caravan of the pawns, taken off the map as a travelling caravan's pawns are.</summary>
-        private static Caravan Caravan(params Pawn[] pawns)
-        {
-            var caravan = new Caravan();
-            foreach (Pawn pawn in pawns)
-            {
-                pawn.DeSpawn();
-                caravan.AddPawn(pawn);
-            }
-            return caravan;
-        }
-
         private static IntVec3 EdgeCell(Pawn pawn) => new IntVec3(1, 1 + pawn.thingIDNumber % 12);
 
         [Fact]

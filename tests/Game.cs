@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using QuariRo;
 using RimWorld;
+using RimWorld.Planet;
 using Verse;
 using Xunit;
 
@@ -33,6 +34,29 @@ namespace QuariRo.Tests
             Find.Maps.Add(map);
             KeyBindingDefOf.QueueOrder.IsDown = false;
             return map;
+        }
+
+        /// <summary>A home map with a meal spot, a spot for everything and a pen.</summary>
+        public static Map HomeMap()
+        {
+            Map map = NewMap(20, 14);
+            map.IsPlayerHome = true;
+            Spot(map, new IntVec3(10, 3), StoragePriority.Critical, "Meal");
+            Spot(map, new IntVec3(10, 10));
+            GenSpawn.Spawn(DefDatabase<ThingDef>.GetNamed("PenMarker"), new IntVec3(17, 7), map);
+            return map;
+        }
+
+        /// <summary>A caravan of the pawns, taken off the map as a travelling caravan's pawns are.</summary>
+        public static Caravan Caravan(params Pawn[] pawns)
+        {
+            var caravan = new Caravan();
+            foreach (Pawn pawn in pawns)
+            {
+                pawn.DeSpawn();
+                caravan.AddPawn(pawn);
+            }
+            return caravan;
         }
 
         public static Thing Goods(string def, int count = 1)

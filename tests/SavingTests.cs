@@ -16,20 +16,12 @@ namespace QuariRo.Tests
         /// </summary>
         private static Map Arrival()
         {
-            Map map = NewMap(20, 14);
-            map.IsPlayerHome = true;
+            Map map = HomeMap();
             var group = new StorageGroup { map = map };
-            group.AddMember(Spot(map, new IntVec3(10, 3), StoragePriority.Critical, "Meal"));
-            group.AddMember(Spot(map, new IntVec3(10, 10)));
+            foreach (Building_CaravanUnloadingSpot spot in map.GetComponent<UnloadingMapComponent>().spots.ToList()) group.AddMember(spot);
             Spot(map, new IntVec3(14, 12));
-            GenSpawn.Spawn(DefDatabase<ThingDef>.GetNamed("PenMarker"), new IntVec3(17, 7), map);
-            var caravan = new Caravan();
-            foreach (Pawn p in new[] { Pawn(map, "Human", default, Goods("Meal", 3), Goods("Steel", 6)),
-                                       Pawn(map, "Yak", default, Goods("Steel", 9), Goods("Meal", 2)), Pawn(map, "Mule", default, Goods("Medicine", 2)) })
-            {
-                p.DeSpawn();
-                caravan.AddPawn(p);
-            }
+            Caravan caravan = Caravan(Pawn(map, "Human", default, Goods("Meal", 3), Goods("Steel", 6)),
+                                      Pawn(map, "Yak", default, Goods("Steel", 9), Goods("Meal", 2)), Pawn(map, "Mule", default, Goods("Medicine", 2)));
             CaravanEnterMapUtility.Enter(caravan, map, p => new IntVec3(1, 2 * p.def.defName.Length), CaravanDropInventoryMode.UnloadIndividually, false);
             for (int i = 0; i < 12; i++) Find.DoSingleTick();
             return map;
