@@ -152,10 +152,7 @@ namespace Verse
         internal static bool ReadsNow(LookMode lookMode)
             => lookMode == LookMode.Reference ? mode == LoadSaveMode.ResolvingCrossRefs : mode == LoadSaveMode.LoadingVars;
     }
-}
 
-namespace Verse
-{
     public static class Scribe_Values
     {
         public static void Look<T>(ref T value, string label)
