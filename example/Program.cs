@@ -162,9 +162,15 @@ Console.WriteLine($"  destroyed; spots on the map: {unloading.spots.Count}");
 // only medicine, which no spot accepts, stays; its menu says why.
 Console.WriteLine();
 Console.WriteLine("\"Unload animal\" on a rope-managed pack animal:");
-map = new Map(14, 10);
-Find.Maps.Clear();
-Find.Maps.Add(map);
+map = NewMap(14, 10);
+// A new map in place of the one before, the only one the game ticks.
+Map NewMap(int sizeX, int sizeZ)
+{
+    Map m = new Map(sizeX, sizeZ);
+    Find.Maps.Clear();
+    Find.Maps.Add(m);
+    return m;
+}
 void PrintAnimals(params Pawn[] animals)
 {
     foreach (Pawn a in animals)
@@ -214,9 +220,7 @@ Console.WriteLine($"  Dan stands at {dan.Position}");
 // With no pen on the map, the yak is led to a hitching post instead.
 Console.WriteLine();
 Console.WriteLine("\"Unload animal\" with no pen but a hitching post:");
-map = new Map(14, 10);
-Find.Maps.Clear();
-Find.Maps.Add(map);
+map = NewMap(14, 10);
 steelSpot = MakeSpot(new IntVec3(10, 2));
 Thing post = GenSpawn.Spawn(Def("HitchingPost"), new IntVec3(2, 8), map);
 Console.WriteLine($"  a spot at {steelSpot.Position}, a {post.Label} at {post.Position}");
@@ -233,9 +237,8 @@ Console.WriteLine($"  Dan stands at {dan.Position}");
 // them, the yaks drop at the spots and go to the pen, the mule unloads itself, the prisoner waits.
 Console.WriteLine();
 Console.WriteLine("A caravan enters the home map with \"unload individually\":");
-map = new Map(20, 14) { IsPlayerHome = true };
-Find.Maps.Clear();
-Find.Maps.Add(map);
+map = NewMap(20, 14);
+map.IsPlayerHome = true;
 Building_CaravanUnloadingSpot MakeSpotFor(IntVec3 at, StoragePriority priority, params string[] accepts)
 {
     Building_CaravanUnloadingSpot spot = MakeSpot(at);
@@ -287,9 +290,8 @@ Console.WriteLine($"  {waited} ticks later, at the component's garbage collectio
 // The game's own "drop instantly": every inventory falls where the pawn arrives, no spot is used.
 Console.WriteLine();
 Console.WriteLine("A caravan enters the home map with \"drop instantly\":");
-map = new Map(20, 14) { IsPlayerHome = true };
-Find.Maps.Clear();
-Find.Maps.Add(map);
+map = NewMap(20, 14);
+map.IsPlayerHome = true;
 MakeSpotFor(new IntVec3(10, 10), StoragePriority.Normal);
 pen = GenSpawn.Spawn(Def("PenMarker"), new IntVec3(17, 7), map);
 caravan = new Caravan();
@@ -304,9 +306,8 @@ Console.WriteLine($"  jobs: {string.Join(", ", members.Select(p => p.Label + ": 
 // stand-in's Scribe, is loaded as a new map, and the unload goes on from where it was.
 Console.WriteLine();
 Console.WriteLine("Saving and loading in the middle of an unload:");
-map = new Map(20, 14) { IsPlayerHome = true };
-Find.Maps.Clear();
-Find.Maps.Add(map);
+map = NewMap(20, 14);
+map.IsPlayerHome = true;
 mealSpot = MakeSpotFor(new IntVec3(10, 3), StoragePriority.Critical, "Meal");
 anySpot = MakeSpotFor(new IntVec3(10, 10), StoragePriority.Normal);
 Find.Selector.SelectedObjects.AddRange(new object[] { mealSpot, anySpot });
