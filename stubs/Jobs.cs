@@ -50,7 +50,6 @@ namespace Verse.AI
         }
         public LocalTargetInfo GetTarget(TargetIndex ind)
             => ind == TargetIndex.A ? targetA : ind == TargetIndex.B ? targetB : targetC;
-        public override string ToString() => def.defName + " (" + targetA.Thing + ")";
     }
 
     public static class JobMaker
