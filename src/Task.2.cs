@@ -225,7 +225,7 @@ namespace QuariRo
         {
             base.ExposeData();
             Scribe_References.Look(ref building, "buildingCUS");
-            Scribe_Collections.Look(ref dropLists, "dropLists", LookMode.Reference, LookMode.Reference, ref dropListsKeys, ref dropListsValues);
+            UnloadingMapComponent.LookListDictionary(ref dropLists, "dropLists", ref dropListsKeys, ref dropListsValues);
             Scribe_Collections.Look(ref unprocessedRopees, "unprocessedRopees", LookMode.Reference);
         }
 

@@ -47,10 +47,12 @@ namespace QuariRo
 
         public override void ExposeData()
         {
-            // Runs on every Scribe pass, so a save writes the dictionaries already pruned.
-            CollectGarbage();
+            // Runs on every Scribe pass, so a save writes the dictionaries already pruned. A save
+            // that lacks them loads them as null, so it waits for the fix below.
+            if (groups != null && taskLists != null)
+                CollectGarbage();
             base.ExposeData();
-            Scribe_Collections.Look(ref groups, "groups", LookMode.Reference, LookMode.Reference, ref groupsKeys, ref groupsValues);
+            LookListDictionary(ref groups, "groups", ref groupsKeys, ref groupsValues);
             Scribe_Collections.Look(ref taskLists, "taskLists", LookMode.Reference, LookMode.Deep, ref taskListsKeys, ref taskListsValues);
 
             // A save that lacks these entries loads them as null, so they are replaced with empty
@@ -120,6 +122,37 @@ namespace QuariRo
 
         public static bool IsColonyAnimal(Pawn pawn)
             => pawn.IsAnimal && pawn.Faction == Faction.OfPlayer;
+
+        /// <summary>
+        /// Saves and loads a dictionary whose values are lists of references. A list is not
+        /// referenceable, so the keys are saved as one list of references and each value as a list
+        /// of its own, with their count; the dictionary is rebuilt once the references resolve.
+        /// </summary>
+        public static void LookListDictionary<T>(ref Dictionary<Pawn, List<T>> dict, string label, ref List<Pawn> keys, ref List<List<T>> values)
+        {
+            if (Scribe.mode == LoadSaveMode.Saving)
+            {
+                keys = dict.Keys.ToList();
+                values = dict.Values.ToList();
+            }
+            int count = values?.Count ?? 0;
+            Scribe_Values.Look(ref count, label + "Count");
+            Scribe_Collections.Look(ref keys, label + "Keys", LookMode.Reference);
+            if (Scribe.mode == LoadSaveMode.LoadingVars)
+                values = new List<List<T>>(new List<T>[count]);
+            for (int i = 0; i < count; i++)
+            {
+                List<T> list = values[i];
+                Scribe_Collections.Look(ref list, label + i, LookMode.Reference);
+                values[i] = list;
+            }
+            if (Scribe.mode == LoadSaveMode.ResolvingCrossRefs)
+            {
+                dict = new Dictionary<Pawn, List<T>>();
+                for (int i = 0; i < count; i++)
+                    if (keys?[i] != null) dict[keys[i]] = values[i];
+            }
+        }
 
         public override void MapComponentTick()
         {

@@ -4,7 +4,6 @@
 // reads their values, ResolvingCrossRefs links references by load id, PostLoadInit lets each
 // object finish. While no save or load runs (mode Inactive) every Look leaves its value as it is.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -126,14 +125,16 @@ namespace Verse
             return obj;
         }
 
-        /// <summary>One collection entry: a value, a deep object, a reference or a list of references.</summary>
+        /// <summary>
+        /// One collection entry: a value, a deep object or a reference. As in the game, only a
+        /// referenceable object has a load id, so anything else saved by reference (a list, say)
+        /// is saved as null and lost.
+        /// </summary>
         internal static XElement WriteItem(object item, LookMode mode, Type declared)
         {
             var li = new XElement("li");
             if (mode == LookMode.Deep) return WriteDeep(li, item, declared);
-            if (mode == LookMode.Value) li.Value = Format(item);
-            else if (item is IList refees) foreach (object r in refees) li.Add(new XElement("li", LoadID(r)));
-            else li.Value = LoadID(item);
+            li.Value = mode == LookMode.Value ? Format(item) : LoadID(item);
             return li;
         }
 
@@ -142,10 +143,7 @@ namespace Verse
         {
             if (mode == LookMode.Deep) return ReadDeep(li, declared, ctorArgs);
             if (mode == LookMode.Value) return Parse(declared, li.Value);
-            if (!typeof(IList).IsAssignableFrom(declared)) return Resolve(li.Value);
-            var refees = (IList)Activator.CreateInstance(declared);
-            foreach (XElement r in li.Elements("li")) refees.Add(Resolve(r.Value));
-            return refees;
+            return Resolve(li.Value);
         }
 
         /// <summary>Whether entries of this mode are read in the current pass.</summary>
@@ -207,7 +205,7 @@ namespace Verse
         /// <summary>
         /// Keys and values are saved as two lists. While loading they are read into the working
         /// lists, each in the pass its mode belongs to, and the dictionary is built from them once
-        /// the references are resolved; a missing entry leaves the dictionary as it is.
+        /// the references are resolved; a missing entry loads as null, as a missing list does.
         /// </summary>
         public static void Look<K, V>(ref Dictionary<K, V> dict, string label, LookMode keyLookMode, LookMode valueLookMode, ref List<K> keysWorkingList, ref List<V> valuesWorkingList)
         {
@@ -224,7 +222,7 @@ namespace Verse
                 return;
             }
             XElement saved = Scribe.node?.Element(label);
-            if (saved == null || Scribe.mode == LoadSaveMode.PostLoadInit) return;
+            if (Scribe.mode == LoadSaveMode.Inactive || Scribe.mode == LoadSaveMode.PostLoadInit) return;
             if (Scribe.IsNull(saved)) { dict = null; return; }
             if (Scribe.mode == LoadSaveMode.LoadingVars)
             {

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using RimWorld;
 using RimWorld.Planet;
 using Verse;
@@ -27,10 +28,16 @@ namespace QuariRo.Tests
             return map;
         }
 
-        private static Map SaveAndLoad(Map map)
+        private static Map SaveAndLoad(Map map, System.Action<XElement> edit = null)
         {
             string path = Path.Combine(Path.GetTempPath(), "quariro-test-map.xml");
             map.SaveToFile(path);
+            if (edit != null)
+            {
+                XElement save = XElement.Load(path);
+                edit(save);
+                save.Save(path);
+            }
             Map loaded = Map.LoadFromFile(path);
             File.Delete(path);
             Find.Maps.Clear();
@@ -52,6 +59,15 @@ namespace QuariRo.Tests
             Assert.Contains("meal x5 at (10, 3)", unsaved);
 
             Assert.Equal(unsaved, Result(SaveAndLoad(Arrival())));
+        }
+
+        [Fact]
+        public void ASaveWithoutTheGroupsAndTaskListsLoadsThemEmpty()
+        {
+            Map loaded = SaveAndLoad(Arrival(), save => save.Descendants().Where(e => e.Name.LocalName.StartsWith("groups") || e.Name == "taskLists").Remove());
+
+            Assert.Empty(loaded.GetComponent<UnloadingMapComponent>().groups);
+            Assert.Empty(loaded.GetComponent<UnloadingMapComponent>().taskLists);
         }
 
         [Fact]
