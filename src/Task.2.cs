@@ -108,13 +108,15 @@ namespace QuariRo
             sb.Append(" -- ");
             sb.Append(pawn.Name);
             sb.Append(" drops: ");
-            foreach (Thing thing in dropList)
+            // A task that drops everything has no list.
+            foreach (Thing thing in dropList ?? new List<Thing>())
             {
                 sb.Append(thing.Label);
                 sb.Append(", ");
             }
-            // Removes the trailing ", " left after the last label.
-            sb.Remove(sb.Length - 2, 2);
+            // Removes the trailing ", " left after the last label, if there is one.
+            if (dropList?.Count > 0)
+                sb.Remove(sb.Length - 2, 2);
             return sb.ToString();
         }
 
@@ -278,7 +280,8 @@ namespace QuariRo
                     sb.Append(thing.Label);
                     sb.Append(", ");
                 }
-                sb.Remove(sb.Length - 2, 2);
+                if (drops.Count > 0)
+                    sb.Remove(sb.Length - 2, 2);
             }
             return sb.ToString();
         }
@@ -403,7 +406,8 @@ namespace QuariRo
                 sb.Append(pawn.Name);
                 sb.Append(", ");
             }
-            sb.Remove(sb.Length - 2, 2);
+            if (ropees.Count > 0)
+                sb.Remove(sb.Length - 2, 2);
             return sb.ToString();
         }
 

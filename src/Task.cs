@@ -108,8 +108,9 @@ namespace QuariRo
                 s.Append(ropee.Name);
                 s.Append(", ");
             }
-            // Removes the final ", " separator after the last name.
-            s.Remove(s.Length - 2, 2);
+            // Removes the final ", " separator after the last name, if there is one.
+            if (ropees.Count > 0)
+                s.Remove(s.Length - 2, 2);
             return s.ToString();
         }
 

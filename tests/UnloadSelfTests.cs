@@ -64,6 +64,7 @@ namespace QuariRo.Tests
             FloatMenuOption option = Assert.Single(meals.GetFloatMenuOptions(pawn));
             Assert.Equal("EvsaLin_UH.UnloadSelf".Translate(), option.Label);
             option.Chosen();
+            Assert.Contains("-- Human drops", map.GetComponent<UnloadingMapComponent>().taskLists[pawn].ToString());
             TickUntilIdle(pawn);
 
             Assert.Equal(meals.Position, pawn.Position);
