@@ -74,17 +74,17 @@ namespace QuariRo
             {
                 yield return gizmo;
             }
-            foreach (Gizmo gizmo2 in StorageSettingsClipboard.CopyPasteGizmosFor(GetStoreSettings()))
+            foreach (Gizmo gizmo in StorageSettingsClipboard.CopyPasteGizmosFor(GetStoreSettings()))
             {
-                yield return gizmo2;
+                yield return gizmo;
             }
             if (!(StorageTabVisible && MapHeld != null))
             {
                 yield break;
             }
-            foreach (Gizmo gizmo3 in StorageGroupUtility.StorageGroupMemberGizmos(this))
+            foreach (Gizmo gizmo in StorageGroupUtility.StorageGroupMemberGizmos(this))
             {
-                yield return gizmo3;
+                yield return gizmo;
             }
             
             yield break;

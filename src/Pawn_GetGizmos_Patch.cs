@@ -29,7 +29,7 @@ namespace QuariRo
                 __instance.IsColonyMechPlayerControlled))
             {
                 UnloadingMapComponent unloadingMC = __instance.Map.GetComponent<UnloadingMapComponent>();
-                Command_Action command_SelfRope = new Command_Action
+                Command_Action command_UnloadSelf = new Command_Action
                 {
                     defaultLabel = "EvsaLin_UH.UnloadSelf".Translate(),
                     defaultDesc = "EvsaLin_UH.UnloadSelf_Description".Translate(),
@@ -45,26 +45,26 @@ namespace QuariRo
                 // Checks run in order and only the first failing one gives the disabled reason. A
                 // downed pawn reports being downed even if no spot is reachable.
                 if (__instance.Downed)
-                    command_SelfRope.Disable("DownedLower".Translate());
+                    command_UnloadSelf.Disable("DownedLower".Translate());
                 else if (__instance.MentalStateDef != null)
-                    command_SelfRope.Disable("CantRopeAnimalMentalState".Translate(__instance, __instance.MentalStateDef));
+                    command_UnloadSelf.Disable("CantRopeAnimalMentalState".Translate(__instance, __instance.MentalStateDef));
                 else
                 {
                     // A spot counts as reachable if the pawn could touch it under Danger.Deadly,
                     // the most permissive danger limit.
-                    bool flag() => unloadingMC.spots.Any(spot => ReachabilityUtility.CanReach(__instance, spot, PathEndMode.Touch, Danger.Deadly));
-                    if (!flag())
-                        command_SelfRope.Disable("EvsaLin_UH.NoReachableSpots".Translate());
+                    bool anySpotReachable() => unloadingMC.spots.Any(spot => ReachabilityUtility.CanReach(__instance, spot, PathEndMode.Touch, Danger.Deadly));
+                    if (!anySpotReachable())
+                        command_UnloadSelf.Disable("EvsaLin_UH.NoReachableSpots".Translate());
                     else
                     {
                         // Looks only at the pawn's inventory container; a single accepted thing is
                         // enough to enable the command.
-                        bool flag2() => __instance.inventory.innerContainer.Any(thing => unloadingMC.AnySpotAccepts(thing));
-                        if (!flag2())
-                            command_SelfRope.Disable("EvsaLin_UH.NoAccepedThings".Translate());
+                        bool anyThingAccepted() => __instance.inventory.innerContainer.Any(thing => unloadingMC.AnySpotAccepts(thing));
+                        if (!anyThingAccepted())
+                            command_UnloadSelf.Disable("EvsaLin_UH.NoAccepedThings".Translate());
                     }
                 }
-                yield return command_SelfRope;
+                yield return command_UnloadSelf;
             }
         }
     }

@@ -114,12 +114,12 @@ namespace QuariRo
             }
 
             // Concat adjacent tasks
-            foreach (var taskLists in taskTypeGroups)
+            foreach (var taskTypeGroup in taskTypeGroups)
             {
-                var groupsList = taskLists.Value;
-                foreach (var task in groupsList)
+                var groupsList = taskTypeGroup.Value;
+                foreach (var group in groupsList)
                 {
-                    List<Task> taskList = task.Value;
+                    List<Task> taskList = group.Value;
                     // Tasks are merged from the end backwards. When task i merges into task i-1 it
                     // is removed, and i-1 may then absorb into i-2 on the next step. Three
                     // mergeable tasks for one building end up as one.
