@@ -116,8 +116,7 @@ namespace QuariRo
             // Concat adjacent tasks
             foreach (var taskTypeGroup in taskTypeGroups)
             {
-                var groupsList = taskTypeGroup.Value;
-                foreach (var group in groupsList)
+                foreach (var group in taskTypeGroup.Value)
                 {
                     List<Task> taskList = group.Value;
                     // Tasks are merged from the end backwards. When task i merges into task i-1 it
@@ -132,17 +131,14 @@ namespace QuariRo
             }
 
             // Grouping them into a new taskGroup sequence for each building
-            Dictionary<Building, List<Task>> buildingGroups;
-            buildingGroups = new Dictionary<Building, List<Task>>();
+            Dictionary<Building, List<Task>> buildingGroups = new Dictionary<Building, List<Task>>();
             foreach (var taskTypeGroup in taskTypeGroups)
             {
                 foreach (var group in taskTypeGroup.Value)
                 {
-                    Building key = group.Key;
-                    List<Task> value = group.Value;
-                    if (!buildingGroups.ContainsKey(key))
-                        buildingGroups[key] = new List<Task>();
-                    buildingGroups[key].AddRange(value);
+                    if (!buildingGroups.ContainsKey(group.Key))
+                        buildingGroups[group.Key] = new List<Task>();
+                    buildingGroups[group.Key].AddRange(group.Value);
                 }
             }
 

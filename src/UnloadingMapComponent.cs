@@ -359,7 +359,7 @@ namespace QuariRo
                 {
                     // A pen is tried first, then a hitching post, with the first call's reason
                     // passed on by ref; animals with neither get no task.
-                    if ((AnimalPenUtility.GetPenAnimalShouldBeTakenTo(roper, ropee, out string reason, false) ?? null)
+                    if (AnimalPenUtility.GetPenAnimalShouldBeTakenTo(roper, ropee, out string reason, false)
                         is CompAnimalPenMarker compAnimalPen)
                         list.Add(new Task_TakeToPen(compAnimalPen.parent as Building, compAnimalPen, new List<Pawn>() { ropee }));
                     else if (AnimalPenUtility.GetHitchingPostAnimalShouldBeTakenTo(roper, ropee, ref reason, false)

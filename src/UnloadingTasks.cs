@@ -144,11 +144,10 @@ namespace QuariRo
                 {
                     foreach (Thing thing in dropList)
                     {
-                        t = thing;
                         // The inventory check skips things that have already left the pawn since
                         // the list was built.
-                        if (t != null && pawn.inventory.Contains(t))
-                            pawn.inventory.innerContainer.TryDrop(t, building.Position, building.Map, ThingPlaceMode.Near, t.stackCount, out _);
+                        if (thing != null && pawn.inventory.Contains(thing))
+                            pawn.inventory.innerContainer.TryDrop(thing, building.Position, building.Map, ThingPlaceMode.Near, thing.stackCount, out _);
                     }
                 }
 
@@ -357,7 +356,7 @@ namespace QuariRo
 
         public override JobDef JobDef => DefsOf.RopeToPen_Extended;
 
-        public override LocalTargetInfo TargetA => (Thing)ropees[0];
+        public override LocalTargetInfo TargetA => ropees[0];
 
         public override LocalTargetInfo TargetB => building;
 
@@ -399,7 +398,7 @@ namespace QuariRo
         public override string ToString()
         {
             var sb = new StringBuilder();
-            sb.Append(comp.RenamableLabel.ToString());
+            sb.Append(comp.RenamableLabel);
             sb.Append(" -- take there: ");
             foreach (var pawn in ropees)
             {
